@@ -75,8 +75,8 @@ namespace GlueInspection
         }
 
         /// <summary>
-        /// Always uses port 11911 on the local machine with a 1000 ms wait. It returns true even
-        /// when the connect fails; the only failure signal is the non-empty strErr.
+        /// Always uses port 11911 on the local machine with a 1000 ms wait. It returns false, with
+        /// strErr set, when the connect fails.
         /// </summary>
         private bool TCPConnect(out string strErr)
         {
@@ -89,6 +89,7 @@ namespace GlueInspection
                 if (!ConnectToServer(strIP, nPort, out bConnect, 1000) || !bConnect)
                 {
                     strErr = @"Connect to server failed!";
+                    return false;
                 }
 
                 return true;
@@ -275,8 +276,6 @@ namespace GlueInspection
 
                 if (!tcpClient.ConnectState)
                 {
-                    // Reconnecting with Init adds another OnReceive subscription each time, so
-                    // after a reconnect every reply is handled more than once.
                     if (!Init(index, out strErr))
                     {
                         strErr = "与画胶检查服务器连接断开";
@@ -437,14 +436,15 @@ namespace GlueInspection
 
 
         /// <summary>
-        /// Always returns true once TCPConnect returns, even when the connect or the shared-memory
-        /// setup failed.
+        /// Returns false when the connect failed; otherwise true, even when the shared-memory setup
+        /// failed.
         /// </summary>
         public bool Init(int index, out string strErr)
         {
             if (!TCPConnect(out strErr))
                 return false;
             //SET: receive message/data callback function to recieve TCP message.
+            tcpClient.RecvStringMessageEvent -= new TcpSocketClient.RecvStringMessageDelegate(OnReceive);
             tcpClient.RecvStringMessageEvent += new TcpSocketClient.RecvStringMessageDelegate(OnReceive);
 
             // The old map is released before the per-index name ("Memo0", "Memo1", and so on) is

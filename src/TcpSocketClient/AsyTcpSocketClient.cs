@@ -381,6 +381,12 @@ namespace TcpSocketClient
                     // handler lands in the catch below and is reported as a receive error.
                     RaiseDataReceived(temp);
                 }
+                else
+                {
+                    // 0 bytes: the peer closed the connection.
+                    client.Disconnect();
+                    return;
+                }
             }
             catch (Exception)
             {
@@ -392,8 +398,8 @@ namespace TcpSocketClient
                     SocketErrorEvent(this, new AsyTcpSocketEventArgs("接收数据过程中出现错误!"));
                 }
             }            
-            // The receive is re-armed even after an error, so a dead socket produces repeated
-            // error events until BeginReceive itself fails.
+            // The receive is re-armed after data and even after an error, so a dead socket produces
+            // repeated error events until BeginReceive itself fails. The peer's close re-arms nothing.
             try
             {
                 //继续下一次的开始接受消息
