@@ -186,7 +186,7 @@ namespace TcpSocketClient
             try
             {
                 _AsySocket.BeginReceive(_recvBuffer, 0, _recvBuffer.Length, SocketFlags.None,
-                 new AsyncCallback(RecvCallBack), this);
+                 new AsyncCallback(RecvCallBack), _AsySocket);
             }
             catch (Exception)
             {
@@ -353,18 +353,17 @@ namespace TcpSocketClient
         }
 
         /// <summary>
-        /// AsyncState is this same instance, so client and this refer to the same object.
+        /// AsyncState is the socket that began the receive. ConnectToServer may have replaced
+        /// AsySocket since, so the receive is ended and re-armed on that socket, not on AsySocket.
         /// </summary>
         private void RecvCallBack(IAsyncResult ar)
         {
             //接收完成后的回应函数
-            AsyTcpSocketClient client = null;
+            AsyTcpSocketClient client = this;
+            Socket socket = (Socket)ar.AsyncState;
             try
             {   
-                client = (AsyTcpSocketClient)ar.AsyncState;                
-                // If EndReceive throws before client is assigned, client stays null. The re-arm
-                // below then throws NullReferenceException, which is caught and reported.
-                int nBytesRec = client.AsySocket.EndReceive(ar);                
+                int nBytesRec = socket.EndReceive(ar);                
                 System.Console.WriteLine("Receive bytes:" + nBytesRec.ToString());
                 //接收消息成功
                 if (nBytesRec > 0)
@@ -384,7 +383,7 @@ namespace TcpSocketClient
                 else
                 {
                     // 0 bytes: the peer closed the connection.
-                    client.Disconnect();
+                    socket.Close();
                     return;
                 }
             }
@@ -403,8 +402,8 @@ namespace TcpSocketClient
             try
             {
                 //继续下一次的开始接受消息
-                client.AsySocket.BeginReceive(client.RecvBuffer, 0, client.RecvBuffer.Length, SocketFlags.None,
-                 new AsyncCallback(RecvCallBack), client);
+                socket.BeginReceive(client.RecvBuffer, 0, client.RecvBuffer.Length, SocketFlags.None,
+                 new AsyncCallback(RecvCallBack), socket);
             }
             catch (Exception)
             {
@@ -431,8 +430,9 @@ namespace TcpSocketClient
                 {
                     SocketErrorEvent(this, new AsyTcpSocketEventArgs("发送数据过程中出现错误!"));
                 }
-                // Any failed send piece closes the whole socket.
-                Disconnect();
+                // Any failed send piece closes the whole socket: the one it was sent on, which
+                // ConnectToServer may have replaced since.
+                ((Socket)ar.AsyncState).Close();
             }
         }
        //用于接收关闭远程连接的回调函数
