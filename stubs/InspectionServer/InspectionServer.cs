@@ -125,15 +125,16 @@ namespace InspectionServer
         {
             Frame frame;
             byte[] pixels;
+            int bytesPerPixel;
             lock (_frames)
             {
                 if (!_frames.TryGetValue(autosocketId, out frame))
                     return "";
-                pixels = new byte[frame.Width * frame.Height * (frame.Format == PixelFormat.Format24bppRgb ? 3 : 1)];
+                bytesPerPixel = frame.Format == PixelFormat.Format24bppRgb ? 3 : 1;
+                pixels = new byte[frame.Width * frame.Height * bytesPerPixel];
                 using (MemoryMappedViewAccessor view = frame.Map.CreateViewAccessor(0, pixels.Length))
                     view.ReadArray(0, pixels, 0, pixels.Length);
             }
-            int bytesPerPixel = pixels.Length / (frame.Width * frame.Height);
             int band = frame.Height / 4;
             string[] segments = new string[4];
             for (int i = 0; i < 4; i++)
