@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
+using System.Globalization;
 using System.Threading;
 using System.IO;
 
@@ -23,9 +24,10 @@ namespace GlueInspection
 
         private void LoadImage(string FileFullName, out Bitmap LoadedImage)
         {
+            Bitmap bmp = null;
             try
             {
-                Bitmap bmp = new Bitmap(FileFullName);
+                bmp = new Bitmap(FileFullName);
                 // 32-bit ARGB images are redrawn as 24-bit RGB. 24-bit and 8-bit indexed images
                 // are copied unchanged, and every other format is rejected.
                 if (bmp.PixelFormat == PixelFormat.Format32bppArgb)
@@ -44,6 +46,11 @@ namespace GlueInspection
             catch (Exception e)
             {
                 throw e;
+            }
+            finally
+            {
+                if (bmp != null)
+                    bmp.Dispose();
             }
         }
 
@@ -154,8 +161,8 @@ namespace GlueInspection
                             {
                                 string[] strInspect = strResult[i].Split(',');
                                 // Each segment must have 13 comma-separated fields in ImageResult
-                                // order. float.Parse uses the current culture, so the decimal
-                                // separator must match it.
+                                // order, numbers with a dot as the decimal point whatever the
+                                // culture.
                                 if (strInspect.Length != 13)
                                 {
                                     bInspectFinished = true;
@@ -164,18 +171,18 @@ namespace GlueInspection
                                 imageResult.Add(new ImageResult()
                                 {
                                     bContinuous = bool.Parse(strInspect[0]),
-                                    GLShiftOuterSensorOutlMin = float.Parse(strInspect[1]),
-                                    GLShiftOuterSensorOutlMax = float.Parse(strInspect[2]),
-                                    GLShiftOuterSensorOutlStdDev = float.Parse(strInspect[3]),
-                                    GLShiftOuterSensorOutlMean = float.Parse(strInspect[4]),
-                                    GLShiftInnerSensorOutlMin = float.Parse(strInspect[5]),
-                                    GLShiftInnerSensorOutlMax = float.Parse(strInspect[6]),
-                                    GLShiftInnerSensorOutlStdDev = float.Parse(strInspect[7]),
-                                    GLShiftInnerSensorOutlMean = float.Parse(strInspect[8]),
-                                    GLWidthMin = float.Parse(strInspect[9]),
-                                    GLWidthMax = float.Parse(strInspect[10]),
-                                    GLWidthStdDev = float.Parse(strInspect[11]),
-                                    GLWidthMean = float.Parse(strInspect[12]),
+                                    GLShiftOuterSensorOutlMin = float.Parse(strInspect[1], CultureInfo.InvariantCulture),
+                                    GLShiftOuterSensorOutlMax = float.Parse(strInspect[2], CultureInfo.InvariantCulture),
+                                    GLShiftOuterSensorOutlStdDev = float.Parse(strInspect[3], CultureInfo.InvariantCulture),
+                                    GLShiftOuterSensorOutlMean = float.Parse(strInspect[4], CultureInfo.InvariantCulture),
+                                    GLShiftInnerSensorOutlMin = float.Parse(strInspect[5], CultureInfo.InvariantCulture),
+                                    GLShiftInnerSensorOutlMax = float.Parse(strInspect[6], CultureInfo.InvariantCulture),
+                                    GLShiftInnerSensorOutlStdDev = float.Parse(strInspect[7], CultureInfo.InvariantCulture),
+                                    GLShiftInnerSensorOutlMean = float.Parse(strInspect[8], CultureInfo.InvariantCulture),
+                                    GLWidthMin = float.Parse(strInspect[9], CultureInfo.InvariantCulture),
+                                    GLWidthMax = float.Parse(strInspect[10], CultureInfo.InvariantCulture),
+                                    GLWidthStdDev = float.Parse(strInspect[11], CultureInfo.InvariantCulture),
+                                    GLWidthMean = float.Parse(strInspect[12], CultureInfo.InvariantCulture),
                                 });
                             }
                             // Set last, so the list is complete before the waiting thread sees the
@@ -307,8 +314,9 @@ namespace GlueInspection
                 bPass = bPass && GetGlueInspectResult(index, pe, imageResult, ref strErr, isLimitCheck);
                 return true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                strErr = ex.Message;
             }
             return false;
         }
@@ -436,8 +444,7 @@ namespace GlueInspection
 
 
         /// <summary>
-        /// Returns false when the connect failed; otherwise true, even when the shared-memory setup
-        /// failed.
+        /// Returns false, with strErr set, when the connect or the shared-memory setup failed.
         /// </summary>
         public bool Init(int index, out string strErr)
         {
@@ -453,7 +460,11 @@ namespace GlueInspection
             shareMemory = new ShareMemoryHelper();
             string name = string.Format("Memo{0}", index);
 
-            InitShareMemory(name, 1280, 1024);
+            if (!InitShareMemory(name, 1280, 1024))
+            {
+                strErr = "共享内存初始化失败";
+                return false;
+            }
             // Announces an 8-bit 1280 × 1024 frame, so the images written to shared memory must
             // match this size and format.
             SendParamToServer(index, name, 1280, 1024, PixelFormat.Format8bppIndexed);

@@ -226,9 +226,9 @@ namespace TcpSocketClient
             try
             {
                 // A fresh socket is created on every call because a closed Socket cannot be
-                // reused. Any reference to the old socket captured earlier goes stale.
-                if(_AsySocket.Connected)
-                    _AsySocket.Close();
+                // reused. The old one is closed, connected or not; any reference to it captured
+                // earlier goes stale.
+                _AsySocket.Close();
                 _AsySocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 IPAddress ipAddress = IPAddress.Parse(ip);
                 IPEndPoint ipe = new IPEndPoint(ipAddress, port);
@@ -308,7 +308,7 @@ namespace TcpSocketClient
             {
                 // Splits the data into 1500-byte pieces and posts each piece without waiting for
                 // the previous one. For example, 3200 bytes become sends of 1500, 1500 and 200
-                // bytes. Failures in this loop are only reported through the event, never thrown.
+                // bytes.
                 for (int i = 0; i < sendBuff.Length; i += 1500)
                 {
                     if (i + 1500 <= sendBuff.Length)
@@ -323,6 +323,8 @@ namespace TcpSocketClient
                 {
                     SocketErrorEvent(this, new AsyTcpSocketEventArgs("准备发送数据过程中出现错误!"));
                 }
+                else
+                    throw (new Exception("准备发送数据过程中出现错误!"));
             }
         }
 
@@ -375,7 +377,7 @@ namespace TcpSocketClient
                     _recvLength = nBytesRec;
                     string tempstr = Encoding.Default.GetString(temp).Trim();
                 
-                    _recvString += tempstr;
+                    _recvString = tempstr;
                     // The handler runs synchronously on the I/O thread. An exception thrown by the
                     // handler lands in the catch below and is reported as a receive error.
                     RaiseDataReceived(temp);

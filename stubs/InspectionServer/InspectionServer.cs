@@ -4,6 +4,7 @@
 // process of GlueInspection.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Drawing.Imaging;
 using System.IO;
 using System.IO.MemoryMappedFiles;
@@ -167,14 +168,14 @@ namespace InspectionServer
             return string.Join(";", segments);
         }
 
-        //min, max, std dev, mean
+        //min, max, std dev, mean, with a dot for the decimal point whatever the culture
         private static string Figures(List<double> values)
         {
             if (values.Count == 0)
                 return "0,0,0,0";
             double mean = values.Average();
             double stdDev = Math.Sqrt(values.Average(v => (v - mean) * (v - mean)));
-            return string.Join(",", values.Min(), values.Max(), stdDev, mean);
+            return string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3}", values.Min(), values.Max(), stdDev, mean);
         }
     }
 }

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
+using System.IO.MemoryMappedFiles;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Xunit;
@@ -58,6 +60,15 @@ namespace GlueInspection.Tests
         }
 
         [Fact]
+        public void Init_fails_when_the_shared_memory_cannot_be_mapped()
+        {
+            //Memo2 already stands, too small for a 1280 x 1024 frame
+            using (MemoryMappedFile.CreateNew("Memo2", 16))
+                Assert.False(glue.Init(2, out strErr));
+            Assert.Equal("共享内存初始化失败", strErr);
+        }
+
+        [Fact]
         public void GlueInspect_passes_a_good_bead_and_fails_a_broken_one()
         {
             glue.Init(0, out strErr);
@@ -68,6 +79,29 @@ namespace GlueInspection.Tests
             Assert.True(Inspect(0, Frame(40, 2), pe));
             Assert.False(result);
             Assert.False(segments[2].bContinuous);
+        }
+
+        [Fact]
+        public void GlueInspect_reads_the_reply_in_any_culture()
+        {
+            //every other column one row thicker: width mean 40.5, std dev 0.5
+            byte[] frame = Frame(40);
+            for (int band = 0; band < 4; band++)
+                for (int x = 1; x < 1280; x += 2)
+                    frame[(band * 256 + 148) * 1280 + x] = 255;
+            CultureInfo culture = CultureInfo.DefaultThreadCurrentCulture;
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                glue.Init(0, out strErr);
+                Assert.True(Inspect(0, frame, pe));
+                Assert.True(result);
+                Assert.Equal(40.5f, segments[0].GLWidthMean);
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = culture;
+            }
         }
 
         [Fact]
