@@ -361,7 +361,6 @@ namespace TcpSocketClient
         private void RecvCallBack(IAsyncResult ar)
         {
             //接收完成后的回应函数
-            AsyTcpSocketClient client = this;
             Socket socket = (Socket)ar.AsyncState;
             try
             {   
@@ -373,7 +372,7 @@ namespace TcpSocketClient
                     // The copy is needed because _recvBuffer is reused by the next BeginReceive,
                     // which is posted right after the handler returns.
                     byte[] temp = new byte[nBytesRec];
-                    Array.Copy(client.RecvBuffer, 0, temp, 0, nBytesRec);
+                    Array.Copy(_recvBuffer, 0, temp, 0, nBytesRec);
                     _recvLength = nBytesRec;
                     string tempstr = Encoding.Default.GetString(temp).Trim();
                 
@@ -404,7 +403,7 @@ namespace TcpSocketClient
             try
             {
                 //继续下一次的开始接受消息
-                socket.BeginReceive(client.RecvBuffer, 0, client.RecvBuffer.Length, SocketFlags.None,
+                socket.BeginReceive(_recvBuffer, 0, _recvBuffer.Length, SocketFlags.None,
                  new AsyncCallback(RecvCallBack), socket);
             }
             catch (Exception)
