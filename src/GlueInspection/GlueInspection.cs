@@ -122,8 +122,7 @@ namespace GlueInspection
                 // Assumes each chunk holds exactly one whole length-prefixed message. A split or
                 // merged TCP chunk will either fail to parse or lose the second message.
                 MemoryStream ms = new MemoryStream(data.strRecv);
-                CyroZa.TelvofenProto proto = new CyroZa.TelvofenProto();
-                proto = ProtoBuf.Serializer.DeserializeWithLengthPrefix<CyroZa.TelvofenProto>(ms, ProtoBuf.PrefixStyle.Base128);
+                CyroZa.TelvofenProto proto = ProtoBuf.Serializer.DeserializeWithLengthPrefix<CyroZa.TelvofenProto>(ms, ProtoBuf.PrefixStyle.Base128);
                 //对协议解包及处理
                 ms.Dispose();
                 #region 动作
